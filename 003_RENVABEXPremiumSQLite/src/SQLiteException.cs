@@ -1,0 +1,12 @@
+namespace RENVABEX.Premium.SQLite
+{
+    /// <summary>
+    /// Exception class thrown from SQLite.
+    /// </summary>
+    public class SQLiteException : System.Exception
+    {
+        public SQLiteException(string message) : base(message)
+        {
+        }
+    }
+}

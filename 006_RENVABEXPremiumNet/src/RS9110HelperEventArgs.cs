@@ -1,0 +1,25 @@
+using System;
+using System.Runtime.CompilerServices;
+using Microsoft.SPOT;
+using Microsoft.SPOT.Hardware;
+
+
+namespace RENVABEX.Premium.Net
+{
+    internal class RS9110HelperEventArgs : Microsoft.SPOT.EventArgs
+    {
+        private RS9110EventType _eventType;
+
+        public RS9110HelperEventArgs(RS9110EventType eventType)
+        {
+            _eventType = eventType;
+        }
+
+        public RS9110EventType eventType
+        {
+            get { return _eventType; }
+        }
+    }
+
+
+}
