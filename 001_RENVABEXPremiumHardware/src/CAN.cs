@@ -125,12 +125,12 @@ namespace RENVABEX.Premium.Hardware
         {
             // The Synchronized accessors lock this instance, so concurrent += and -= calls on the
             // same CAN object do not lose a handler.
-            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
+            [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
             add
             {
                 this._onReceiveData += value;
             }
-            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
+            [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
             remove
             {
                 this._onReceiveData -= value;
@@ -144,12 +144,12 @@ namespace RENVABEX.Premium.Hardware
         {
             // Uses the same locking pattern as DataReceivedEvent, applied to the error handler
             // delegate.
-            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
+            [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
             add
             {
                 this._onReceiveError += value;
             }
-            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
+            [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
             remove
             {
                 this._onReceiveError -= value;
@@ -176,7 +176,7 @@ namespace RENVABEX.Premium.Hardware
         /// On a static method, Synchronized locks the type, so notifications are handled one at a
         /// time and user handlers run inside that lock.
         /// </summary>
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
         private static void nativeEventDispatcher_OnInterrupt(uint eventID, uint data2, DateTime time)
         {
             uint eventType;
@@ -308,7 +308,7 @@ namespace RENVABEX.Premium.Hardware
         /// Sets the explicit acceptance filters.
         /// </summary>
         /// <param name="filters">Filters to use.</param>
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
         public extern void SetExplicitFilters(uint[] filters);
 
         /// <summary>
@@ -316,29 +316,29 @@ namespace RENVABEX.Premium.Hardware
         /// </summary>
         /// <param name="lowerBounds">Lower bounds.</param>
         /// <param name="upperBounds">Upper bounds.</param>
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
         public extern void SetGroupFilters(uint[] lowerBounds, uint[] upperBounds);
 
         /// <summary>
         /// Disables explicit acceptance filter.
         /// </summary>
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
         public extern void DisableExplicitFilters();
 
         /// <summary>
         /// Disables group acceptance filter.
         /// </summary>
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
         public extern void DisableGroupFilters();
 
         /// <summary>
         /// The two CAN_Init overloads match the two constructors; one also takes a receive buffer
         /// size.
         /// </summary>
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
         private extern void CAN_Init(Channel channel, uint bitrate);
 
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
         private extern void CAN_Init(Channel channel, uint bitrate, int receiveBufferSize);
 
         /// <summary>
@@ -346,7 +346,7 @@ namespace RENVABEX.Premium.Hardware
         /// </summary>
         public extern int ReceiveErrorCount
         {
-            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
+            [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
             get;
         }
 
@@ -355,14 +355,14 @@ namespace RENVABEX.Premium.Hardware
         /// </summary>
         public extern int TransmitErrorCount
         {
-            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
+            [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
             get;
         }
 
         /// <summary>
         /// Resets the CAN device and clears internal buffers.
         /// </summary>
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
         public extern void Reset();
 
         /// <summary>
@@ -372,7 +372,7 @@ namespace RENVABEX.Premium.Hardware
         /// <param name="offset">Offset in the array.</param>
         /// <param name="count">Maximum number of messages returned.</param>
         /// <returns>Number of messages copied to the given array.</returns>
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
         public extern int GetMessages(Message[] msg, int offset, int count);
 
         /// <summary>
@@ -382,7 +382,7 @@ namespace RENVABEX.Premium.Hardware
         /// <param name="offset">Offset in the array.</param>
         /// <param name="count">Maximum number of messages sent.</param>
         /// <returns>Number of messages copied to the outbox.</returns>
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
         public extern int PostMessages(Message[] msg, int offset, int count);
 
         /// <summary>
@@ -392,7 +392,7 @@ namespace RENVABEX.Premium.Hardware
         {
             // The dispatcher reads this count to decide whether a data notification becomes an
             // event.
-            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
+            [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
             get;
         }
 
@@ -401,7 +401,7 @@ namespace RENVABEX.Premium.Hardware
         /// </summary>
         public extern bool PostedMessagesSent
         {
-            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
+            [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
             get;
         }
 
@@ -409,7 +409,7 @@ namespace RENVABEX.Premium.Hardware
         /// Called only from Dispose, inside the canList lock, after this instance's slot has been
         /// cleared.
         /// </summary>
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
         private extern void Dispose_native();
         #endregion
 

@@ -19,7 +19,7 @@ namespace RENVABEX.Premium.Hardware
         [Obsolete("This property, in certain situations, does not perform as expected. It is no longer supported and always returns false. Please see RealTimeClock class for alternatives.")]
         public static extern bool IsTimeValid
         {
-            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
+            [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
             get;
         }
 
@@ -67,11 +67,11 @@ namespace RENVABEX.Premium.Hardware
         /// <summary>
         /// SetTimeHelper and SetAlarmHelper share one parameter order, with DayOfWeek fourth.
         /// </summary>
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
         private static extern void SetTimeHelper(int year, int month, int day, int DayOfWeek, int hour, int minute, int second, int millisecond);
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
         private static extern void GetTimeHelper(out int year, out int month, out int day,out  int hour, out int minute, out int second, out int millisecond);
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
         private static extern void SetAlarmHelper(int year, int month, int day, int DayOfWeek, int hour, int minute, int second, int millisecond);
 
         #endregion

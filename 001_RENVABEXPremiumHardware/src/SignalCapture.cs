@@ -74,11 +74,11 @@ namespace RENVABEX.Premium.Hardware
             // Checked before the port is touched, because after Dispose the port object is already
             // disposed.
             if (m_disposed)
-                throw new ObjectDisposedException();
+                throw new ObjectDisposedException(GetType().Name);
 
             // The out overload reports the pin level at the start of capture, whereas the other
             // overload waits for a chosen level first.
-            return this.Read((uint)this._internalPort.Id, out initialState, buffer, offset, count, timeout);
+            return Read((uint)this._internalPort.Id, out initialState, buffer, offset, count, timeout);
         }
 
         /// <summary>
@@ -92,11 +92,11 @@ namespace RENVABEX.Premium.Hardware
         public int Read(bool waitForState, uint[] buffer, int offset, int count, int timeout)
         {
             if (m_disposed)
-                throw new ObjectDisposedException();
+                throw new ObjectDisposedException(GetType().Name);
 
             // Passing waitForState as true waits for a high level before capturing, and false
             // waits for a low level; the result is still the transition count.
-            return this.Read((uint)this._internalPort.Id, waitForState, buffer, offset, count, timeout);
+            return Read((uint)this._internalPort.Id, waitForState, buffer, offset, count, timeout);
         }
 
         /// <summary>
@@ -115,9 +115,9 @@ namespace RENVABEX.Premium.Hardware
         /// The two natives share a name and differ only in out bool versus bool. That difference is
         /// what picks between them from the public overloads.
         /// </summary>
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
         private static extern int Read(uint pin, out bool initialState, uint[] buffer, int offset, int count, int timeout);
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
         private static extern int Read(uint pin, bool waitforInitialState, uint[] buffer, int offset, int count, int timeout);
         #endregion
     }

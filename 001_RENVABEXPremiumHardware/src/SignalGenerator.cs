@@ -20,7 +20,7 @@ namespace RENVABEX.Premium.Hardware
 
         public extern bool IsActive
         {
-            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
+            [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
             get;
         }
 
@@ -29,10 +29,10 @@ namespace RENVABEX.Premium.Hardware
         /// <summary>
         /// Disposal is entirely native; no managed flag here guards against repeated calls.
         /// </summary>
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
         public extern void Dispose();
 
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
         private extern void OutputCompare_ctor(uint pin, bool initialValue, int MAX_TIMINGS_BUFFER_SIZE);
 
         /// <summary>
@@ -52,31 +52,31 @@ namespace RENVABEX.Premium.Hardware
         /// The finalizer is native too, so the native side handles cleanup both for Dispose and for
         /// collection.
         /// </summary>
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
         extern ~SignalGenerator();
 
         /// <summary>
         /// This overload takes only a level and no timing array.
         /// </summary>
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
         public extern void Set(bool pinState);
 
         /// <summary>
         /// Reads bufferCount timings starting at bufferOffset; bufferRepeating is passed through to
         /// native code.
         /// </summary>
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
         public extern void Set(bool initialValue, uint[] timingsBuffer_us, int bufferOffset, int bufferCount, bool bufferRepeating);
 
         /// <summary>
         /// lastBitHoldTime_us and disableInterrupts are passed alongside the timing slice.
         /// </summary>
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
         public extern void SetBlocking(bool initialValue, uint[] timingsBuffer_us, int bufferOffset, int bufferCount, uint lastBitHoldTime_us, bool disableInterrupts);
         /// <summary>
         /// Same as the overload above, with an added carrierFrequency_hz argument.
         /// </summary>
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
         public extern void SetBlocking(bool initialValue, uint[] timingsBuffer_us, int bufferOffset, int bufferCount, uint lastBitHoldTime_us, bool disableInterrupts, uint carrierFrequency_hz);
     }
 }

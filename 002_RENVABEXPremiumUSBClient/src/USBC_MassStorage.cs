@@ -1,6 +1,6 @@
 using System;
 using System.Runtime.CompilerServices;
-using Microsoft.SPOT.Hardware.UsbClient.Configuration;
+using static Microsoft.SPOT.Hardware.UsbClient.Configuration;
 
 namespace RENVABEX.Premium.USBClient {
     public class USBC_MassStorage {

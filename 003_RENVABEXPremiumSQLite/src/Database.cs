@@ -1,8 +1,8 @@
 namespace RENVABEX.Premium.SQLite
 {
-    using System;
-    using System.Runtime.CompilerServices;
-    using System.IO;
+    using global::System;
+    using global::System.Runtime.CompilerServices;
+    using global::System.IO;
 
     public class Database
     {

@@ -1,7 +1,7 @@
 namespace RENVABEX.Premium.SQLite
 {
-    using System;
-    using System.Collections;
+    using global::System;
+    using global::System.Collections;
 
     public class SQLiteDataTable
     {

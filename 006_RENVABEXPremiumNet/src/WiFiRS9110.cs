@@ -595,7 +595,7 @@ namespace RENVABEX.Premium.Net
                         NetworkInfoArr[networkNum].RSSI = IncomingData[42 * networkNum + 2];
                         byte[] ssidtemp = new byte[42];
                         Array.Copy(IncomingData, 42 * networkNum + 3, ssidtemp, 0, 32);
-                        NetworkInfoArr[networkNum].SSID = new String(System.Text.Encoding.UTF8.GetChars(ssidtemp));
+                        NetworkInfoArr[networkNum].SSID = new String(global::System.Text.Encoding.UTF8.GetChars(ssidtemp));
                         NetworkInfoArr[networkNum].networkType = (NetworkType)IncomingData[42 * networkNum + 3 + 32];
                         Array.Copy(IncomingData, 42 * networkNum + 3 + 32 + 1, NetworkInfoArr[networkNum].PhysicalAddress, 0, 6);
                     }
@@ -658,7 +658,7 @@ namespace RENVABEX.Premium.Net
 
                     try
                     {                        
-                        if (hostingNetwork.SecMode != SecurityMode.NOSECURITY)
+                        if (hostingNetwork.SecMode != SecurityMode.Open)
                         {
                             //If not adhoc, PresharedKey cannot be empty.
                             if (PreSharedKey == "" || PreSharedKey == null)
@@ -669,7 +669,7 @@ namespace RENVABEX.Premium.Net
 
                         _wifinetworkInfo = new WiFiNetworkInfo(hostingNetwork);
 
-                        RS9110Helper.Join((int)hostingNetwork.networkType, (int)hostingNetwork.SecMode, System.Text.Encoding.UTF8.GetBytes(PreSharedKey), System.Text.Encoding.UTF8.GetBytes(hostingNetwork.SSID), 0 /*RSI_LISTEN_INTERVAL*/, 2, 0, (int)hostingNetwork.ChannelNumber, 1);
+                        RS9110Helper.Join((int)hostingNetwork.networkType, (int)hostingNetwork.SecMode, global::System.Text.Encoding.UTF8.GetBytes(PreSharedKey), global::System.Text.Encoding.UTF8.GetBytes(hostingNetwork.SSID), 0 /*RSI_LISTEN_INTERVAL*/, 2, 0, (int)hostingNetwork.ChannelNumber, 1);
 
                     }
                     catch (Exception e)
@@ -800,7 +800,7 @@ namespace RENVABEX.Premium.Net
 
                     try
                     {
-                        RS9110Helper.Join(Authentication_mode, (int)security, System.Text.Encoding.UTF8.GetBytes(PreSharedKey), System.Text.Encoding.UTF8.GetBytes(ssid), 0 /*RSI_LISTEN_INTERVAL*/, 2, 1, (int)channelno, 0);
+                        RS9110Helper.Join(Authentication_mode, (int)security, global::System.Text.Encoding.UTF8.GetBytes(PreSharedKey), global::System.Text.Encoding.UTF8.GetBytes(ssid), 0 /*RSI_LISTEN_INTERVAL*/, 2, 1, (int)channelno, 0);
                     }
                     catch (Exception e)
                     {

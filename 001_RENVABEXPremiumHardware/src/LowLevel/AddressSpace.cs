@@ -12,7 +12,7 @@ namespace RENVABEX.Premium.Hardware.LowLevel
         /// <param name="buffer">Array of data to write.</param>
         /// <param name="offset">The index of the data array to begin writing data at.</param>
         /// <param name="count">The number of bytes to write from buffer.</param>
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
         public static extern void Write(uint address, byte[] buffer, int offset, int count);
 
         /// <summary>
@@ -22,7 +22,7 @@ namespace RENVABEX.Premium.Hardware.LowLevel
         /// <param name="buffer">Array of data to store read data.</param>
         /// <param name="offset">The index of the data array to begin storing data at.</param>
         /// <param name="count">The number of bytes to read from buffer.</param>
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
         public static extern void Read(uint address, byte[] buffer, int offset, int count);
     }    
 }

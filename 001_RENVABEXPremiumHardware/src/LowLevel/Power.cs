@@ -43,13 +43,13 @@ namespace RENVABEX.Premium.Hardware.LowLevel
         /// Places the device into hibernation mode. When successful, this method will never return and the device will reset when woken. However, it can fail in case no wakeup sources are registered.
         /// </summary>
         /// <param name="WakeUpInterrupt">Bit-mask enumerator of sources that can wake up the device.</param>
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
         public static extern void Hibernate(WakeUpInterrupt WakeUpInterrupt);
 
         /// <summary>
         /// Allows you to turn the ethernet main oscillator power on or off. This may be turned off to save power. This affects the ethernet module and its main power source.
         /// </summary>
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
         public static extern void EthernetOscillatorEnable(bool state);
     }    
 }

@@ -19,42 +19,42 @@ namespace RENVABEX.Premium.Hardware.LowLevel
         /// <summary>
         /// The constructor has no managed body, so any check on the address is done by native code.
         /// </summary>
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
         public extern Register(uint address);
 
         /// <summary>
         /// Writes a value.
         /// </summary>
         /// <param name="value">Value to write.</param>
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
         public extern void Write(uint value);
 
         /// <summary>
         /// Reads a value.
         /// </summary>
         /// <returns>Value that is read.</returns>
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
         public extern uint Read();
 
         /// <summary>
         /// Sets bits on a register.
         /// </summary>
         /// <param name="mask">Bits to set.</param>
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
         public extern void SetBits(uint mask);
 
         /// <summary>
         /// Clears bits on a register.
         /// </summary>
         /// <param name="mask">Bits to clear.</param>
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
         public extern void ClearBits(uint mask);
 
         /// <summary>
         /// Toggles bits on a register.
         /// </summary>
         /// <param name="mask">Bits to toggle.</param> 
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
         public extern void ToggleBits(uint mask);
     }    
 }

@@ -34,7 +34,7 @@ namespace RENVABEX.Premium.Hardware.LowLevel
         {
             // Returned as the byte-based ResetCause: 0 means a hard reset and 1 means a watchdog
             // reset.
-            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
+            [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
             get;
         }
 
@@ -45,7 +45,7 @@ namespace RENVABEX.Premium.Hardware.LowLevel
         {
             // Despite its constant-style name, this is a property read from native code each time;
             // check a timeout against it before calling Enable.
-            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
+            [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
             get;
         }
 
@@ -53,19 +53,19 @@ namespace RENVABEX.Premium.Hardware.LowLevel
         /// Starts the watchdog.
         /// </summary>
         /// <param name="timeout_ms">Watchdog timeout in milliseconds.</param>
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
         public static extern void Enable(uint timeout_ms);
 
         /// <summary>
         /// Disables the watchdog timer.
         /// </summary>
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
         public static extern void Disable();
 
         /// <summary>
         /// Resets the watchdog counter. This function basically works as a "kick" to signal the timer to start over. If not done within the timeout period, the device will reset.
         /// </summary>
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
         public static extern void ResetCounter();
     }
 }
