@@ -127,13 +127,13 @@ namespace RENVABEX.Tests
             USBH_Mouse mouse = new USBH_Mouse(device);
             mouse.MouseMove += (m, a) => log.Enqueue("move " + a.DeltaPosition.X + "," + a.DeltaPosition.Y + " to " + m.Cursor.X + "," + m.Cursor.Y);
             mouse.MouseWheel += (m, a) => log.Enqueue("wheel " + a.DeltaPosition.ScrollWheelValue);
-            mouse.MouseDown += (m, a) => log.Enqueue("down " + a.ChangedButton + " " + a.ButtonState);
+            mouse.MouseDown += (m, a) => log.Enqueue("down " + a.ChangedButton + " " + a.ButtonState + " " + m.RightButton);
             mouse.MouseUp += (m, a) => log.Enqueue("up " + a.ChangedButton + " " + a.ButtonState);
 
             Firmware.RENVABEX_Premium_USBHost_USBH_Mouse.Report(device.ID, 3, -2, 0, 0);
             Firmware.RENVABEX_Premium_USBHost_USBH_Mouse.Report(device.ID, 0, 0, -1, 0x02);
             Firmware.RENVABEX_Premium_USBHost_USBH_Mouse.Report(device.ID, 0, 0, 0, 0);
-            Assert.Equal(new[] { "move 3,-2 to 3,-2", "wheel -1", "down Right Pressed", "up Right Released" }, Logged(4));
+            Assert.Equal(new[] { "move 3,-2 to 3,-2", "wheel -1", "down Right Pressed Pressed", "up Right Released" }, Logged(4));
 
             mouse.SetCursorBounds(0, 50, 0, 40);
             mouse.SetCursor(45, 5);

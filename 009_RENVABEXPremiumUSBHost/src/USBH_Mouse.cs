@@ -145,8 +145,8 @@ namespace RENVABEX.Premium.USBHost   {
                         buttons = b;
 
                         for (i = 0; i < 5; ++i) {
-                            v = (int)(b & (1 << i));
-                            if ((old & (1 << i)) != v) {
+                            v = (int)((b >> i) & 1);
+                            if (((old >> i) & 1) != v) {
                                 switch (i) {
                                     case 0: LeftButton = (USBH_MouseButtonState)v; break;
                                     case 1: RightButton = (USBH_MouseButtonState)v; break;
