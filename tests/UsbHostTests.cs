@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Concurrent;
 using System.IO.Ports;
-using System.Reflection;
 using System.Threading;
 using Microsoft.SPOT;
 using RENVABEX.Premium.System;
@@ -333,7 +332,8 @@ namespace RENVABEX.Tests
             Bitmap bitmap = new Bitmap(10, 3);
             webcam.DrawImage(bitmap, 1, 1, 8, 2);
             Assert.False(webcam.IsNewImageReady());
-            ushort[] pixels = (ushort[])typeof(Bitmap).GetField("Pixels", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(bitmap);
+            ushort[] pixels = new ushort[bitmap.Width * bitmap.Height];
+            RENVABEX.Utilities.Bitmaps.GetBuffer(bitmap, pixels);
             ushort[] row = { 0, 0xFFFF, 0xFFFF, 0xFFFF, 0xFFFF, 0xF800, 0xF800, 0xF800, 0xF800, 0 };
             Assert.Equal(new ushort[10], pixels[0..10]);
             Assert.Equal(row, pixels[10..20]);
