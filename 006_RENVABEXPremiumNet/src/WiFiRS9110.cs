@@ -144,6 +144,7 @@ namespace RENVABEX.Premium.Net
         private void Uninitialize()
         {
             Reset();
+            RS9110Helper.OnEvent -= new RS9110HelperEventHandler(RS9110Helper_OnEventConnectionStatusCompletion);
             RS9110Helper.Uninitialize();
         }
         #endregion
@@ -683,6 +684,7 @@ namespace RENVABEX.Premium.Net
 
                                 throw;
                             }
+                            throw;
                         }
 
                         _wifinetworkInfo = null;
