@@ -20,7 +20,7 @@ namespace RENVABEX.Tests
     public class BoardControlTests
     {
         /// <summary>Runs a class's static constructor again, as the board's next start would.</summary>
-        private static void Restart(Type type)
+        internal static void Restart(Type type)
         {
             RuntimeHelpers.RunClassConstructor(type.TypeHandle);
             DynamicMethod start = new DynamicMethod("Restart", null, Type.EmptyTypes, type.Module, true);

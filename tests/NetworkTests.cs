@@ -147,12 +147,13 @@ namespace RENVABEX.Tests
                 Assert.Equal(3, wifi.Scan().Length);
                 Assert.Equal(new uint[] { 6, 6 }, System.Array.ConvertAll(wifi.Scan(6), n => n.ChannelNumber));
                 Assert.Equal(new uint[] { 1, 6 }, System.Array.ConvertAll(wifi.Scan("Home"), n => n.ChannelNumber));
+                Assert.Equal(new[] { "Home", "Cafe", "Home" }, System.Array.ConvertAll(wifi.Scan(), n => n.SSID));
                 Assert.Null(wifi.Scan(1, "Cafe"));
 
                 WiFiNetworkInfo cafe = Assert.Single(wifi.Scan(6, "Cafe"));
                 Assert.Equal(SecurityMode.WPA, cafe.SecMode);
                 Assert.Equal(70, cafe.RSSI);
-                Assert.Equal("Cafe", cafe.SSID.TrimEnd('\0'));
+                Assert.Equal("Cafe", cafe.SSID);
                 Assert.Equal(NetworkType.AdHoc, cafe.networkType);
                 Assert.Equal(new byte[] { 2, 0, 0, 0, 0, 2 }, cafe.PhysicalAddress);
             }
@@ -175,6 +176,11 @@ namespace RENVABEX.Tests
                 Assert.False(wifi.IsLinkConnected);
                 Assert.True(changes.TryTake(out connected, 5000));
                 Assert.False(connected);
+
+                wifi.Join(new WiFiNetworkInfo(1, SecurityMode.WPA2, "Home", NetworkType.AccessPoint), "secret");
+                Assert.True(wifi.IsLinkConnected);
+                Assert.True(changes.TryTake(out connected, 5000));
+                Assert.True(connected);
             }
         }
 

@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Concurrent;
 using System.IO.Ports;
+using System.Reflection;
 using System.Threading;
 using Microsoft.SPOT;
+using Microsoft.SPOT.Hardware;
 using RENVABEX.Premium.System;
 using RENVABEX.Premium.USBHost;
 using Xunit;
@@ -57,6 +59,21 @@ namespace RENVABEX.Tests
             return Array.Find(USBHostController.GetDevices(), d => d.ID == id);
         }
 
+        /// <summary>
+        /// Stands for the board starting again: the host's InternalEvent registrations (device IDs from
+        /// 100, disconnected 2, bad connection 3) go, the host waits to be started and USBHostController starts anew.
+        /// </summary>
+        private static void RestartBoard()
+        {
+            Type internalEvent = typeof(USBHostController).Assembly.GetType("RENVABEX.Premium.System.InternalEvent");
+            Delegate handler = Delegate.CreateDelegate(typeof(NativeEventHandler),
+                typeof(USBHostController).GetMethod("nativeEventDispatcher_OnInterrupt", BindingFlags.Static | BindingFlags.NonPublic));
+            foreach (uint id in new uint[] { 100, 2, 3 })
+                internalEvent.GetMethod("UnregisterEvent").Invoke(null, new object[] { id, handler });
+            Host.Restart();
+            BoardControlTests.Restart(typeof(USBHostController));
+        }
+
         /// <summary>Waits until the log holds count entries and returns them.</summary>
         private string[] Logged(int count)
         {
@@ -77,6 +94,14 @@ namespace RENVABEX.Tests
             Host.Unplug(id);
             Assert.Equal("disconnected " + id, Logged(2)[1]);
             Assert.Empty(USBHostController.GetDevices());
+
+            // A stick in the port at power-up is announced to the program's first subscription.
+            RestartBoard();
+            uint stick = Host.Plug(USBH_DeviceType.MassStorage, 0x0781, 0x5567, 1, 0);
+            log.Clear();
+            USBHostController.DeviceConnectedEvent += Connected;
+            Assert.Equal(new[] { "connected " + stick + " MassStorage 0781:5567 port 1 if 0" }, Logged(1));
+            Assert.Equal(stick, Assert.Single(USBHostController.GetDevices()).ID);
         }
 
         [Fact]
@@ -167,6 +192,7 @@ namespace RENVABEX.Tests
         {
             USBH_Device device = Plug(USBH_DeviceType.Joystick);
             USBH_Joystick joystick = new USBH_Joystick(device);
+            Assert.Equal((USBH_JoystickCapabilities)0x3F, joystick.Capabilities);
             joystick.JoystickXYMove += (j, a) => log.Enqueue("xy " + j.Cursor.X + "," + j.Cursor.Y);
             joystick.JoystickXY2Move += (j, a) => log.Enqueue("xy2 " + j.Cursor2.X + "," + j.Cursor2.Y);
             joystick.HatSwitchPress += (j, a) => log.Enqueue("hat " + j.HatSwitch);

@@ -44,6 +44,7 @@ namespace RENVABEX.Premium.Net {
             SecMode = security;
             SSID = ssid;
             networkType = type;
+            PhysicalAddress = new byte[6];
         }
 
         /// <summary>

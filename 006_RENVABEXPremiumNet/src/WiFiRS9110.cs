@@ -596,7 +596,7 @@ namespace RENVABEX.Premium.Net
                         NetworkInfoArr[networkNum].RSSI = IncomingData[42 * networkNum + 2];
                         byte[] ssidtemp = new byte[42];
                         Array.Copy(IncomingData, 42 * networkNum + 3, ssidtemp, 0, 32);
-                        NetworkInfoArr[networkNum].SSID = new String(global::System.Text.Encoding.UTF8.GetChars(ssidtemp));
+                        NetworkInfoArr[networkNum].SSID = new String(global::System.Text.Encoding.UTF8.GetChars(ssidtemp, 0, Array.IndexOf(ssidtemp, (byte)0)));
                         NetworkInfoArr[networkNum].networkType = (NetworkType)IncomingData[42 * networkNum + 3 + 32];
                         Array.Copy(IncomingData, 42 * networkNum + 3 + 32 + 1, NetworkInfoArr[networkNum].PhysicalAddress, 0, 6);
                     }

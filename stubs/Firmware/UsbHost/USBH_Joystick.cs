@@ -28,9 +28,12 @@ namespace Firmware
             }
         }
 
+        /// <summary>A stand-in joystick has both axis pairs, the hat switch and the buttons.</summary>
         internal static void Init(USBH_Joystick joystick, uint id, byte interfaceIndex)
         {
             lock (Host.Sync) Host.State<Joystick>(id);
+            typeof(USBH_Joystick).GetField("Capabilities").SetValue(joystick, USBH_JoystickCapabilities.Axis_X | USBH_JoystickCapabilities.Axis_Y
+                | USBH_JoystickCapabilities.Axis_X2 | USBH_JoystickCapabilities.Axis_Y2 | USBH_JoystickCapabilities.HatSwitch | USBH_JoystickCapabilities.Buttons);
         }
 
         /// <summary>The driver's state lives with the plugged device and goes when it is unplugged.</summary>

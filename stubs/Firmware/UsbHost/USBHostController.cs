@@ -84,6 +84,16 @@ namespace Firmware
             return thread == null || thread.Join(millisecondsTimeout);
         }
 
+        /// <summary>The board starts again: the host waits to be started, and the devices stay in the port.</summary>
+        public static void Restart()
+        {
+            lock (Sync) started = false;
+        }
+
+        /// <summary>
+        /// Starts the host. The devices already in the port are announced from another thread: as their
+        /// interrupts on the board, they wait until the caller, which holds the host's lock, has returned.
+        /// </summary>
         internal static void InternalStart()
         {
             Device[] waiting;
@@ -92,7 +102,10 @@ namespace Firmware
                 started = true;
                 waiting = devices.ToArray();
             }
-            foreach (Device device in waiting) RaiseConnected(device);
+            if (waiting.Length == 0) return;
+            Thread announcer = new Thread(() => { foreach (Device device in waiting) RaiseConnected(device); });
+            announcer.IsBackground = true;
+            announcer.Start();
         }
 
         /// <summary>Resets the host: every device is dropped and enumerated anew, under a new ID.</summary>
