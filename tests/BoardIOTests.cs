@@ -165,6 +165,16 @@ namespace RENVABEX.Tests
                 {
                     Assert.Equal(0, reopened.ReceivedMessagesCount);
                 }
+
+                // Disposing an older object on a channel leaves the newer one that holds it.
+                CAN older = new CAN(CAN.Channel.Channel_2, 0x1C0007);
+                using (CAN newer = new CAN(CAN.Channel.Channel_2, 0x1C0007))
+                {
+                    newer.DataReceivedEvent += (sender, args) => events += sender.GetMessages(new CAN.Message[1], 0, 1);
+                    older.Dispose();
+                    channel1.PostMessages(new[] { Message(0x56, false, false, 8) }, 0, 1);
+                    Assert.Equal(1, events);
+                }
             }
         }
 

@@ -181,6 +181,10 @@ namespace RENVABEX.Tests
                 Assert.True(wifi.IsLinkConnected);
                 Assert.True(changes.TryTake(out connected, 5000));
                 Assert.True(connected);
+
+                wifi.Disconnect();
+                wifi.Join(wifi.Scan(6, "Home")[0], null);
+                Assert.True(wifi.IsLinkConnected);
             }
         }
 
@@ -211,6 +215,10 @@ namespace RENVABEX.Tests
                 wifi.StartAdHocHost("Board", SecurityMode.WEP, "5566778899", 11);
                 Assert.True(wifi.IsLinkConnected);
                 Assert.Equal(NetworkInterfaceExtensionException.ErrorCode.AlreadyJoined, Fails(() => wifi.Scan()));
+
+                wifi.Disconnect();
+                wifi.StartAdHocHost("Board", SecurityMode.Open, null, 11);
+                Assert.True(wifi.IsLinkConnected);
             }
         }
 

@@ -92,6 +92,12 @@ namespace RENVABEX.Tests
             otherKey[15] ^= 1;
             xtea.Key = otherKey;
             Assert.NotEqual(cipher, xtea.Encrypt(plain));
+
+            // A generated key is not the one that the clock at that moment would seed.
+            int before = (int)DateTime.UtcNow.Ticks;
+            byte[] generated = new Xtea().Key;
+            int after = (int)DateTime.UtcNow.Ticks;
+            for (int seed = before; seed != after + 1; seed++) Assert.NotEqual(Xtea.GenerateKey(seed), generated);
         }
 
         [Fact]

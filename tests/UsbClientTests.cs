@@ -43,6 +43,16 @@ namespace RENVABEX.Tests
             USBC_Joystick stick = USBClientController.StandardDevices.StartJoystick();
             byte[] report = { 0, 0, 0, 0, 0x08, 0, 0, 0, 0, 0, 0, 0, 0 };
 
+            // The PC reads the hat's eight directions from its items: 45 degrees a step, up to 315.
+            byte[] hid = Pc.Configuration.descriptors.OfType<GenericDescriptor>().Single().payload;
+            int item = 0;
+            while (hid[item] != 0x09 || hid[item + 1] != 0x39) item++;
+            int[] hat = new int[256];
+            for (; hid[item] != 0x81; item += 1 + (hid[item] & 3))
+                hat[hid[item] & 0xFC] = (hid[item] & 3) == 1 ? hid[item + 1] : hid[item + 1] | hid[item + 2] << 8;
+            Assert.Equal(45, hat[0x44] / hat[0x24]);
+            Assert.Equal(0x14, hat[0x64]);
+
             stick.SetXAxis(-1);
             report[5] = 0xFF; report[6] = 0xFF;
             Assert.Equal(report, Pc.Receive(0));
@@ -209,6 +219,8 @@ namespace RENVABEX.Tests
 
             USBClientController.Stop();
             Assert.Equal(USBClientController.State.Stopped, USBClientController.GetState());
+            Pc.Detach();
+            Assert.Equal(USBClientController.State.Detached, USBClientController.GetState());
             Assert.Null(Pc.Configuration);
             keyboard.KeyDown(USBC_Key.A);
             Assert.Null(Pc.Receive(0));

@@ -164,6 +164,12 @@ namespace RENVABEX.Tests
             mouse.Scale(2);
             Firmware.RENVABEX_Premium_USBHost_USBH_Mouse.Report(device.ID, 4, -10, 0, 0);
             Assert.Equal("move 4,-10 to 50,0", Logged(5)[4]);
+
+            // Unplugged while its thread is between a move and a button press of the same report.
+            mouse.MouseMove += (m, a) => Host.Unplug(device.ID);
+            Firmware.RENVABEX_Premium_USBHost_USBH_Mouse.Report(device.ID, -5, 0, 0, 0x01);
+            Assert.Equal(new[] { "move -5,0 to 40,0", "disconnected " + device.ID }, Logged(7)[5..]);
+            Assert.True(Host.PollingStopped(device.ID, 2000));
         }
 
         [Fact]

@@ -481,9 +481,13 @@ namespace RENVABEX.Premium.Hardware
                 lock (canList)
                 {
                     // The slot is cleared under the lock the dispatcher also takes, so once
-                    // disposal starts, a later notification no longer finds this object.
-                    canList[channel - 1] = null;
-                    Dispose_native();
+                    // disposal starts, a later notification no longer finds this object. A newer
+                    // object that has taken the channel keeps its slot and the native channel.
+                    if (canList[channel - 1] == this)
+                    {
+                        canList[channel - 1] = null;
+                        Dispose_native();
+                    }
                 }
                 // Set after the lock block, so if Dispose_native throws, the flag stays 0.
                 this.disposed = 1;

@@ -71,8 +71,13 @@ namespace RENVABEX.Premium.Hardware
         public void Dispose()
         {
             // Releases through the same array that was given to Native_Init, so the native side
-            // sees the same pin numbers at both ends.
-            this.Native_Uninit(this.nativeData);
+            // sees the same pin numbers at both ends. A second call, including the finalizer's
+            // after an explicit Dispose, does nothing.
+            if (this.disposed == 0)
+            {
+                this.Native_Uninit(this.nativeData);
+                this.disposed = 1;
+            }
         }
 
         /// <summary>

@@ -129,7 +129,7 @@ namespace RENVABEX.Premium.USBClient
         /// </summary>
         public enum State : byte
         {
-            Detached = 0x03,
+            Detached = 0x00,
             Attached = 0x01,
             Powered = 0x02,
             Default = 0x03,

@@ -201,6 +201,9 @@ namespace RENVABEX.Premium.Net {
         }
         public static void AssignNetworkingStackTo(NetworkInterfaceExtension networkInterface) {
 
+            if (networkInterface != null && !networkInterface.IsOpen) {
+                throw new NetworkInterfaceExtensionException(NetworkInterfaceExtensionException.ErrorCode.NotOpen);
+            }
             NetworkInterfaceExtension.SetDefaultInterface(null);
             if (_assignedNetworkInterface != null && _assignedNetworkInterface.IsActivated) {
                 _assignedNetworkInterface.Deactivate();

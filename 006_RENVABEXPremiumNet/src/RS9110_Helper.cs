@@ -163,8 +163,6 @@ namespace RENVABEX.Premium.Net
 
         public static void CheckForEvent()
         {
-            _waitOnExit = new AutoResetEvent(false);
-
             int connectionStatusCount = 0;
 
             while (!_waitOnExit.WaitOne(200, true))
@@ -200,12 +198,14 @@ namespace RENVABEX.Premium.Net
 
             if (_pollEventThread == null)
             {
+                _waitOnExit = new AutoResetEvent(false);
                 _pollEventThread = new Thread(new ThreadStart(CheckForEvent));
                 _pollEventThread.Priority = ThreadPriority.Highest;
                 _pollEventThread.Start();
             }
 			else if(!_pollEventThread.IsAlive)
 			{
+				_waitOnExit = new AutoResetEvent(false);
 				_pollEventThread = new Thread(new ThreadStart(CheckForEvent));
                 _pollEventThread.Priority = ThreadPriority.Highest;
                 _pollEventThread.Start();
@@ -259,8 +259,8 @@ namespace RENVABEX.Premium.Net
 
             if(size >0)
             {
-            BssidRequest();
             _waitOnBssidScan.Reset();
+            BssidRequest();
             bool bssidRet = _waitOnBssidScan.WaitOne(5000, false);
 
             if (bssidRet == false)

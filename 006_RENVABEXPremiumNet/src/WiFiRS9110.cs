@@ -353,6 +353,7 @@ namespace RENVABEX.Premium.Net
                 }
                 catch
                 {
+                    RS9110Helper.OnEvent -= new RS9110HelperEventHandler(RS9110Helper_OnEventRunFirmware);
                     throw new NetworkInterfaceExtensionException(NetworkInterfaceExtensionException.ErrorCode.HardwareCommunicationFailure);
                 }
 
@@ -460,6 +461,7 @@ namespace RENVABEX.Premium.Net
             }
            finally
            {
+               RS9110Helper.OnEvent -= new RS9110HelperEventHandler(RS9110Helper_OnEventUpdateFirmware);
                RS9110Helper.RS9110_UninitContinuations_helper();
            }
         }
@@ -670,7 +672,7 @@ namespace RENVABEX.Premium.Net
 
                         _wifinetworkInfo = new WiFiNetworkInfo(hostingNetwork);
 
-                        RS9110Helper.Join((int)hostingNetwork.networkType, (int)hostingNetwork.SecMode, global::System.Text.Encoding.UTF8.GetBytes(PreSharedKey), global::System.Text.Encoding.UTF8.GetBytes(hostingNetwork.SSID), 0 /*RSI_LISTEN_INTERVAL*/, 2, 0, (int)hostingNetwork.ChannelNumber, 1);
+                        RS9110Helper.Join((int)hostingNetwork.networkType, (int)hostingNetwork.SecMode, global::System.Text.Encoding.UTF8.GetBytes(PreSharedKey ?? ""), global::System.Text.Encoding.UTF8.GetBytes(hostingNetwork.SSID), 0 /*RSI_LISTEN_INTERVAL*/, 2, 0, (int)hostingNetwork.ChannelNumber, 1);
 
                     }
                     catch (Exception e)
@@ -802,7 +804,7 @@ namespace RENVABEX.Premium.Net
 
                     try
                     {
-                        RS9110Helper.Join(Authentication_mode, (int)security, global::System.Text.Encoding.UTF8.GetBytes(PreSharedKey), global::System.Text.Encoding.UTF8.GetBytes(ssid), 0 /*RSI_LISTEN_INTERVAL*/, 2, 1, (int)channelno, 0);
+                        RS9110Helper.Join(Authentication_mode, (int)security, global::System.Text.Encoding.UTF8.GetBytes(PreSharedKey ?? ""), global::System.Text.Encoding.UTF8.GetBytes(ssid), 0 /*RSI_LISTEN_INTERVAL*/, 2, 1, (int)channelno, 0);
                     }
                     catch (Exception e)
                     {

@@ -68,21 +68,23 @@ namespace RENVABEX.Premium.System
         private static void nativeEventDispatcher_OnInterrupt(uint eventID, uint data2, DateTime time)
         {
             // IDs below the USB host threshold go only to handlers registered with that exact ID.
-            // Every ID at or above it goes to all USB host registrations.
+            // Every ID at or above it goes to all USB host registrations. The handlers are called
+            // from a copy, so one that unregisters itself does not make the next one be skipped.
+            ArrayList handlers = (ArrayList)eventList.Clone();
             if (eventID < EVENT_USBH_CONNECTED)
             {
-                for (int index = 0; index < eventList.Count; index++)
+                for (int index = 0; index < handlers.Count; index++)
                 {
-                    _EventParams prms = (_EventParams)eventList[index];
+                    _EventParams prms = (_EventParams)handlers[index];
                     if (prms.ID == eventID)
                     { prms.CallBack(eventID, data2, time); }
                 }
             }
             else//usbh
             {
-                for (int index = 0; index < eventList.Count; index++)
+                for (int index = 0; index < handlers.Count; index++)
                 {
-                    _EventParams prms = (_EventParams)eventList[index];
+                    _EventParams prms = (_EventParams)handlers[index];
                     // A USB host handler registered with any ID at or above the threshold receives
                     // every such event, so one registration covers all of them.
                     if (prms.ID >= EVENT_USBH_CONNECTED)

@@ -153,11 +153,13 @@ namespace RENVABEX.Premium.USBHost   {
 
                 __Disconnected(this, null);
 
-                __JoystickDown = null;
-                __JoystickUp = null;
-                __JoystickCursorMove = null;
-                __JoystickCursor2Move = null;
-                __HatSwitchPress = null;
+                // The device thread may still be raising an event, so each handler field goes
+                // back to the no-op delegate rather than null.
+                __JoystickDown = new USBH_JoystickEventHandler(_Dummy);
+                __JoystickUp = new USBH_JoystickEventHandler(_Dummy);
+                __JoystickCursorMove = new USBH_JoystickEventHandler(_Dummy);
+                __JoystickCursor2Move = new USBH_JoystickEventHandler(_Dummy);
+                __HatSwitchPress = new USBH_JoystickEventHandler(_Dummy);
 
                 __Disconnected = null;
             }

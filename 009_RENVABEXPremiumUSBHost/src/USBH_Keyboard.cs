@@ -174,10 +174,12 @@ namespace RENVABEX.Premium.USBHost
                     deviceThread = null;
                 } 
                 disconnectEvent(this, null);
-                keyDownEvent = null;
-                keyUpEvent = null;
-                charDownEvent = null;
-                charUpEvent = null;
+                // The device thread may still be raising an event, so each handler field goes
+                // back to the no-op delegate rather than null.
+                keyDownEvent = new USBH_KeyboardEventHandler(_Dummy);
+                keyUpEvent = new USBH_KeyboardEventHandler(_Dummy);
+                charDownEvent = new USBH_KeyboardEventHandler(_Dummy);
+                charUpEvent = new USBH_KeyboardEventHandler(_Dummy);
                 disconnectEvent = null;
             }
 

@@ -115,10 +115,12 @@ namespace RENVABEX.Premium.USBHost   {
 
                 __Disconnected(this, null);
 
-                __MouseDown = null;
-                __MouseUp = null;
-                __MouseMove = null;
-                __MouseWheel = null;
+                // The device thread may still be raising an event, so each handler field goes
+                // back to the no-op delegate rather than null.
+                __MouseDown = new USBH_MouseEventHandler(_Dummy);
+                __MouseUp = new USBH_MouseEventHandler(_Dummy);
+                __MouseMove = new USBH_MouseEventHandler(_Dummy);
+                __MouseWheel = new USBH_MouseEventHandler(_Dummy);
 
                 __Disconnected = null;
             }

@@ -201,8 +201,14 @@ namespace RENVABEX.Premium.USBHost
 
         private USBH_Descriptors.ExtendedEndpoint PopulateExtendedEndpoint(byte[] buffer, int offset)
         {
-            USBH_Descriptors.ExtendedEndpoint endpoint = (USBH_Descriptors.ExtendedEndpoint)PopulateEndpoint(buffer, offset);
+            USBH_Descriptors.ExtendedEndpoint endpoint = new USBH_Descriptors.ExtendedEndpoint();
 
+            endpoint.bLength = buffer[offset + 0];
+            endpoint.bDescriptorType = buffer[offset + 1];
+            endpoint.bEndpointAddress = buffer[offset + 2];
+            endpoint.bmAttributes = buffer[offset + 3];
+            endpoint.wMaxPacketSize = (ushort)(buffer[offset + 4] | buffer[offset + 5] << 8);
+            endpoint.bInterval = buffer[offset + 6];
             endpoint.bRefresh = buffer[offset + 7];
             endpoint.bSynchAddress = buffer[offset + 8];
 

@@ -390,13 +390,21 @@ namespace RENVABEX.Networking {
 
             // If the MAC address cannot be read, the module is assumed to need new firmware. It is
             // flashed and the read is retried once. A second failure, or a failure in
-            // UpdateFirmware itself, escapes the constructor.
+            // UpdateFirmware itself, releases the timers and the reset pin and escapes the constructor.
             try {
                 this.UpdateInternalMacAddress();
             }
             catch {
-                this.UpdateFirmware();
-                this.UpdateInternalMacAddress();
+                try {
+                    this.UpdateFirmware();
+                    this.UpdateInternalMacAddress();
+                }
+                catch {
+                    this.eventWorker.Dispose();
+                    this.completionWorker.Dispose();
+                    if(this.resetPin != null) this.resetPin.Dispose();
+                    throw;
+                }
             }
 
             OnConstructed();
@@ -496,9 +504,9 @@ namespace RENVABEX.Networking {
 
                 // The byte is read as unsigned, so the RSSI is always between 0 and 255.
                 response[i].Rssi = beaconResponse[42 * i + 2];
-                // All 32 SSID bytes are decoded regardless of the actual SSID length, so the
-                // string always covers the whole field.
-                response[i].Ssid = new string(Encoding.UTF8.GetChars(beaconResponse, 42 * i + 3, 32));
+                // The SSID is decoded up to its first NUL, or over the whole 32-byte field.
+                int ssidLength = Array.IndexOf(beaconResponse, (byte)0, 42 * i + 3, 32) - (42 * i + 3);
+                response[i].Ssid = new string(Encoding.UTF8.GetChars(beaconResponse, 42 * i + 3, ssidLength < 0 ? 32 : ssidLength));
                 Array.Copy(beaconResponse, 42 * i + 36, response[i].PhysicalAddress, 0, 6);
             }
 
@@ -631,8 +639,9 @@ namespace RENVABEX.Networking {
             }
 
             // ActiveNetwork is cleared first, so any throw below (failure, timeout or join error)
-            // leaves it null.
+            // leaves it null. A DisconnectComplete from before this request no longer counts.
             this.activeNetwork = null;
+            this.waitOnJoin.Reset();
             // The network type and security mode are passed as their enum values. The remaining
             // literal arguments are fixed for every station join, and the ibssMode argument of 0
             // is what distinguishes this call from StartAdHocNetwork.
@@ -696,6 +705,7 @@ namespace RENVABEX.Networking {
 
             // The seventh parameter, IBSS Mode, is set to 1.
             this.activeNetwork = null;
+            this.waitOnJoin.Reset();
             // The first argument is 2 for WEP and 0 for open, not the NetworkType value. The
             // ibssMode argument is 1 and the action argument is 0, unlike Join.
             if(!NativeJoin(
@@ -734,6 +744,7 @@ namespace RENVABEX.Networking {
                 throw new InvalidOperationException("There is no connected network from which to disconnect.");
             }
 
+            waitOnDisconnect.Reset();
             if(!NativeDisconnect()) ThrowFailure();
             WaitOn(waitOnDisconnect);
 
@@ -804,6 +815,11 @@ namespace RENVABEX.Networking {
                     this.eventWorker.Change(Timeout.Infinite, Timeout.Infinite);
                     this.eventWorker.Dispose();
                     this.eventWorker = null;
+                }
+                if (this.completionWorker != null) {
+                    this.completionWorker.Change(Timeout.Infinite, Timeout.Infinite);
+                    this.completionWorker.Dispose();
+                    this.completionWorker = null;
                 }
             }
 

@@ -44,7 +44,7 @@ namespace RENVABEX.Utilities
             Array.Copy(key, this.key, KeyLength);
         }
 
-		public static byte[] GenerateKey() { return GenerateKey((int)DateTime.UtcNow.Ticks); }
+		public static byte[] GenerateKey() { return global::System.Security.Cryptography.RandomNumberGenerator.GetBytes(KeyLength); }
 		public static byte[] GenerateKey(int seed)
         {
             var rand = new Random(seed);

@@ -10,6 +10,7 @@ namespace Firmware
     {
         private const byte StateRunning = 0x05;
         private const byte StateStopped = 0xFF;
+        private const byte StateDetached = 0x00;
 
         private static readonly object sync = new object();
         private static byte[] streamMap = new byte[0];
@@ -89,6 +90,13 @@ namespace Firmware
                 Monitor.PulseAll(sync);
             }
             UsbController.GetControllers()[0].Status = StateStopped;
+        }
+
+        /// <summary>The other side: the cable is pulled, and the port is detached until the device starts again.</summary>
+        public static void Detach()
+        {
+            Stop();
+            UsbController.GetControllers()[0].Status = StateDetached;
         }
 
         /// <summary>Waits until the PC has taken all that the stream wrote, or the port stops.</summary>
