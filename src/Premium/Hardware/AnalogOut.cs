@@ -25,7 +25,7 @@ namespace RENVABEX.Premium.Hardware
 	    // Nested Types
 		public enum Pin : byte
 		{
-			Aout0 = (byte)0x00,
+			Aout0 = 0x00,
 		}
 	}
 }
