@@ -169,7 +169,7 @@ namespace RENVABEX.Premium.Hardware
 
             // Every channel shares this one callback, registered under event ID 0x04; it tells
             // channels apart only through data2.
-            RENVABEX.Premium.System.InternalEvent.RegisterEvent(0x04, nativeEventDispatcher_OnInterrupt);
+            RENVABEX.Premium.System.InternalEvent.RegisterEvent(RENVABEX.Premium.System.InternalEvent.EVENT_CAN, nativeEventDispatcher_OnInterrupt);
         }
 
         /// <summary>
@@ -196,7 +196,7 @@ namespace RENVABEX.Premium.Hardware
             {
                 // The shift removes the channel byte, so 0xFF01 becomes 0xFF and 0x0302 becomes 3.
                 eventType = data2 >> 8;
-                if (eventType == 0xFF)
+                if (eventType == DATA_RECEIVED)
                 {
                     // A data notification that arrives while the receive buffer is empty raises no
                     // event.
