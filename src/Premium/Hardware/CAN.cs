@@ -205,12 +205,9 @@ namespace RENVABEX.Premium.Hardware
                 }
                 else
                 {
-                    CANErrorReceivedEventArgs ErrorReceivedArgs;
                     // The byte cast keeps the low eight bits of the type. Values 0 to 3 map to
                     // named Error members; for example, 0x0301 gives ErrorPassive on Channel_1.
-                    ErrorReceivedArgs = new CANErrorReceivedEventArgs((Error)(byte)eventType);
-
-                    CANObject._onReceiveError(CANObject, ErrorReceivedArgs);
+                    CANObject._onReceiveError(CANObject, new CANErrorReceivedEventArgs((Error)(byte)eventType));
                 }
             }
         }
