@@ -42,8 +42,8 @@ namespace RENVABEX.Premium.Hardware
             if (writePin == Cpu.Pin.GPIO_NONE) throw new ArgumentException();
 
             // Pin i goes to slot i, so dataPins[0] is slot 0 and dataPins[7] is slot 7.
-            for (int cnt = 0; cnt < dataPins.Length; cnt++)
-                this.nativeData[cnt] = (uint)dataPins[cnt];
+            for (int i = 0; i < dataPins.Length; i++)
+                this.nativeData[i] = (uint)dataPins[i];
 
             this.nativeData[8] = (uint)writePin;
 
