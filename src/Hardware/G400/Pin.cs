@@ -5,7 +5,7 @@ namespace RENVABEX.Hardware.G400
 {
     public class Pin
     {
-        public const Cpu.Pin GPIO_NONE = (Cpu.Pin)(-1);
+        public const Cpu.Pin GPIO_NONE = Cpu.Pin.GPIO_NONE;
 
         public const Cpu.Pin PA0 = (Cpu.Pin)(0 * 32 + 0x00);
         public const Cpu.Pin PA1 = (Cpu.Pin)(0 * 32 + 0x01);
