@@ -102,11 +102,11 @@ namespace RENVABEX.Premium.USBClient
 
         public USBC_Joystick(USBC_Device device, string interfaceName)
         {
-            // This endpoint carries input reports to the host. Despite its name, it becomes the
-            // stream's write endpoint below.
-            byte readEP = device.ReserveNewEndpoint();
+            // This endpoint carries input reports to the host. It becomes the stream's write
+            // endpoint below.
+            byte writeEP = device.ReserveNewEndpoint();
             // The attribute value 0x03 selects an interrupt endpoint.
-            UsbClient.Configuration.Endpoint[] endpoints = new UsbClient.Configuration.Endpoint[] { new UsbClient.Configuration.Endpoint(readEP, (byte)(UsbClient.Configuration.Endpoint.ADDRESS_DIRECTION_IN | 0x03)) };
+            UsbClient.Configuration.Endpoint[] endpoints = new UsbClient.Configuration.Endpoint[] { new UsbClient.Configuration.Endpoint(writeEP, (byte)(UsbClient.Configuration.Endpoint.ADDRESS_DIRECTION_IN | 0x03)) };
             endpoints[0].bInterval = 10;
             // A 16-byte packet holds the whole 13-byte report at once.
             endpoints[0].wMaxPacketSize = 16;
@@ -130,7 +130,7 @@ namespace RENVABEX.Premium.USBClient
 
             // There is no read endpoint, so 0 is packed into the high nibble of this stream's
             // streamMap byte.
-            stream = device.CreateUSBStream(readEP, USBC_Stream.NullEndpoint);
+            stream = device.CreateUSBStream(writeEP, USBC_Stream.NullEndpoint);
             // The short timeout bounds each setter when the host is not polling. In that case
             // Write returns fewer bytes than the report length, and the setters ignore that count.
             stream.WriteTimeout = 20;

@@ -47,9 +47,9 @@ namespace RENVABEX.Premium.USBClient
 
         public USBC_Mouse(USBC_Device device, string interfaceName)
         {
-            byte readEP = device.ReserveNewEndpoint();
+            byte writeEP = device.ReserveNewEndpoint();
 
-            UsbClient.Configuration.Endpoint[] endpoints = new UsbClient.Configuration.Endpoint[] { new UsbClient.Configuration.Endpoint(readEP, (byte)(UsbClient.Configuration.Endpoint.ADDRESS_DIRECTION_IN | 0x03)) };
+            UsbClient.Configuration.Endpoint[] endpoints = new UsbClient.Configuration.Endpoint[] { new UsbClient.Configuration.Endpoint(writeEP, (byte)(UsbClient.Configuration.Endpoint.ADDRESS_DIRECTION_IN | 0x03)) };
             endpoints[0].bInterval = 10;
             endpoints[0].wMaxPacketSize = REPORT_SIZE;
 
@@ -67,7 +67,7 @@ namespace RENVABEX.Premium.USBClient
 
             genericDescriptor.wIndex = idx;
 
-            stream = device.CreateUSBStream(readEP, USBC_Stream.NullEndpoint);
+            stream = device.CreateUSBStream(writeEP, USBC_Stream.NullEndpoint);
         }
     }
 }
