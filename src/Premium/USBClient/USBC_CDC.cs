@@ -12,13 +12,13 @@ namespace RENVABEX.Premium.USBClient
         USBC_Stream stream;
 
         /// <summary>
-        /// The four payloads become type-0x24 class descriptors on the interface. cdcPayload1 also
+        /// The four payloads become type-0x24 class descriptors on the interface. cdcHeaderPayload also
         /// serves as a non-null buffer for zero-length writes.
         /// </summary>
-        static byte[] cdcPayload1 = { 0x00, 0x09, 0x01 };
-        static byte[] cdcPayload2 = { 0x01, 0x03, 0x01 };
-        static byte[] cdcPayload3 = { 0x02, 0x0F };
-        static byte[] cdcPayload4 = { 0x06, 0x00, 0x00 };
+        static byte[] cdcHeaderPayload = { 0x00, 0x09, 0x01 };
+        static byte[] cdcCallManagementPayload = { 0x01, 0x03, 0x01 };
+        static byte[] cdcAbstractControlPayload = { 0x02, 0x0F };
+        static byte[] cdcUnionPayload = { 0x06, 0x00, 0x00 };
 
         public USBC_CDC(USBC_Device device, string interfaceName)
         {
@@ -44,10 +44,10 @@ namespace RENVABEX.Premium.USBClient
             usbInterface.bInterfaceProtocol = 0x01;
 
             usbInterface.classDescriptors = new UsbClient.Configuration.ClassDescriptor[] {
-                new UsbClient.Configuration.ClassDescriptor(0x24, cdcPayload1),  
-                new UsbClient.Configuration.ClassDescriptor(0x24, cdcPayload2),  
-                new UsbClient.Configuration.ClassDescriptor(0x24, cdcPayload3),  
-                new UsbClient.Configuration.ClassDescriptor(0x24, cdcPayload4),  
+                new UsbClient.Configuration.ClassDescriptor(0x24, cdcHeaderPayload),  
+                new UsbClient.Configuration.ClassDescriptor(0x24, cdcCallManagementPayload),  
+                new UsbClient.Configuration.ClassDescriptor(0x24, cdcAbstractControlPayload),  
+                new UsbClient.Configuration.ClassDescriptor(0x24, cdcUnionPayload),  
             };
 
             byte idx = device.AddInterface(usbInterface, interfaceName);
@@ -65,7 +65,7 @@ namespace RENVABEX.Premium.USBClient
             // native helper once when count is 0.
             if (tx % 64 == 0)
             {
-                stream.Write(cdcPayload1, 0, 0);
+                stream.Write(cdcHeaderPayload, 0, 0);
             }
             return tx;
         }

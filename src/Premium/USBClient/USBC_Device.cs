@@ -163,11 +163,11 @@ namespace RENVABEX.Premium.USBClient
             return usbInterface.bInterfaceNumber;
         }
 
-        internal void SetInterfaceMap(byte interfaceIndex, USBClientController.InterfaceMapType t, byte data1, byte data2, byte data3)
+        internal void SetInterfaceMap(byte interfaceIndex, USBClientController.InterfaceMapType type, byte data1, byte data2, byte data3)
         {
             // The type goes in the low byte and data1-data3 go above it, so a CDC entry with zero
             // data is 0x00000001.
-            int value = ((byte)t) | (data1 << 8) | (data2 << 16) | (data3 << 24);
+            int value = ((byte)type) | (data1 << 8) | (data2 << 16) | (data3 << 24);
             interfaceMap[interfaceIndex] = (UInt32)value;
         }
     }
