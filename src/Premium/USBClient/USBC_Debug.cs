@@ -47,8 +47,8 @@ namespace RENVABEX.Premium.USBClient
 
             // Indices 5 and 4 lie below FIRST_STRING_INDEX, so they cannot clash with the strings
             // USBC_Device numbers from 10 upward.
-            device.AddDescriptor(new UsbClient.Configuration.StringDescriptor((byte)0x05, GetDeviceName()));
-            device.AddDescriptor(new UsbClient.Configuration.StringDescriptor((byte)0x04, GetDeviceName()));
+            device.AddDescriptor(new UsbClient.Configuration.StringDescriptor(0x05, GetDeviceName()));
+            device.AddDescriptor(new UsbClient.Configuration.StringDescriptor(0x04, GetDeviceName()));
 
             USBC_Stream stream = device.CreateUSBStream(write, read);
 

@@ -167,8 +167,7 @@ namespace RENVABEX.Premium.USBClient
         {
             // The type goes in the low byte and data1-data3 go above it, so a CDC entry with zero
             // data is 0x00000001.
-            int value = ((byte)type) | (data1 << 8) | (data2 << 16) | (data3 << 24);
-            interfaceMap[interfaceIndex] = (UInt32)value;
+            interfaceMap[interfaceIndex] = (UInt32)(((byte)type) | (data1 << 8) | (data2 << 16) | (data3 << 24));
         }
     }
 }

@@ -25,8 +25,8 @@ namespace RENVABEX.Premium.USBClient {
             var epOut = device.ReserveNewEndpoint();
             var epIn = device.ReserveNewEndpoint();
             Endpoint[] endpoints = new Endpoint[] {
-                new Endpoint(epIn, (byte)0x82), //bulk, IN
-                new Endpoint(epOut, (byte)0x02), //bulk, OUT
+                new Endpoint(epIn, 0x82), //bulk, IN
+                new Endpoint(epOut, 0x02), //bulk, OUT
             };
 
             endpoints[0].wMaxPacketSize = endpoints[1].wMaxPacketSize = 64;

@@ -37,8 +37,7 @@ namespace RENVABEX.Premium.USBClient
             int totalWritten = 0;
             int dataWritten;
             int ellapsed;
-            DateTime start = DateTime.Now;
-            long initialTicks = start.Ticks;
+            long initialTicks = DateTime.Now.Ticks;
 
             do
             {
@@ -60,8 +59,7 @@ namespace RENVABEX.Premium.USBClient
         {
             int totalCopied = 0;
             int ellapsed;
-            DateTime start = DateTime.Now;
-            long initialTicks = start.Ticks;
+            long initialTicks = DateTime.Now.Ticks;
 
             // Unlike Write, a count of 0 makes no helper call and returns 0 at once. Otherwise the
             // loop ends when count bytes have arrived or the timeout has passed.
