@@ -135,7 +135,7 @@ namespace RENVABEX.Premium.USBClient
             // Write returns fewer bytes than the report length, and the setters ignore that count.
             stream.WriteTimeout = 20;
 
-            joystickReport[REPORT_FIELD_HS] = 0x08; // let's set the hat switch to "none pressed" state by default
+            joystickReport[REPORT_FIELD_HS] = (byte)HatSwitchDirection.Direction_None; // let's set the hat switch to "none pressed" state by default
         }
 
         // v is between -32768 and 32767 inclusively
