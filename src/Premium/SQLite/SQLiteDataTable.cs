@@ -114,8 +114,7 @@ namespace RENVABEX.Premium.SQLite
         public Object ReadRecord(int column, int row)
         {
             if (column >= this.columns || row >= this.rows) return null;
-            Object ret = this.column_data[column][row];
-            return ret;
+            return this.column_data[column][row];
         }
         /// <summary>
         /// Adds a new row
