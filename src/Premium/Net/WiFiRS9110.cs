@@ -367,8 +367,8 @@ namespace RENVABEX.Premium.Net
 
 
                 Debug.Print("RS9110 firmware version Number is " + RS9110Helper.FirmwareVersionNumber);
-                Debug.Print("RS9110 driver version Number is " + "4.4.5");
-                if (RS9110Helper.FirmwareVersionNumber != "4.4.5")
+                Debug.Print("RS9110 driver version Number is " + RS9110Helper.DriverVersionNumber);
+                if (RS9110Helper.FirmwareVersionNumber != RS9110Helper.DriverVersionNumber)
                 {
                     Reset();// this will force a firmware update on next call
                 }
