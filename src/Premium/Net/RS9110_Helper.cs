@@ -243,14 +243,14 @@ namespace RENVABEX.Premium.Net
         [MethodImpl(MethodImplOptions.Synchronized)]
         public static int Scan(uint channelno, string SSID,out byte[] ScanRsp)
         {
-            int bssidSize = 0;
+            int bssidCount = 0;
             ScanRsp = null;
 
             _waitOnScan.Reset();
             ScanRequest(channelno, SSID);
-            bool ret = _waitOnScan.WaitOne(5000, true);
+            bool signaled = _waitOnScan.WaitOne(5000, true);
 
-            if (ret == false)
+            if (signaled == false)
             {
                 throw new NetworkInterfaceExtensionException(NetworkInterfaceExtensionException.ErrorCode.HardwareCommunicationTimeout);
             }
@@ -261,19 +261,19 @@ namespace RENVABEX.Premium.Net
             {
             _waitOnBssidScan.Reset();
             BssidRequest();
-            bool bssidRet = _waitOnBssidScan.WaitOne(5000, false);
+            bool bssidSignaled = _waitOnBssidScan.WaitOne(5000, false);
 
-            if (bssidRet == false)
+            if (bssidSignaled == false)
             {
                 throw new NetworkInterfaceExtensionException(NetworkInterfaceExtensionException.ErrorCode.HardwareCommunicationTimeout);
             }
             size = BssidReponseSize;
             ScanRsp = new byte[size];
-            bssidSize = GetBssidResponse(ScanRsp);
+            bssidCount = GetBssidResponse(ScanRsp);
 
             }
 
-            return bssidSize ;
+            return bssidCount ;
         }
 
         [MethodImpl(MethodImplOptions.Synchronized)]
@@ -292,9 +292,9 @@ namespace RENVABEX.Premium.Net
             _isJoined = false;
             _waitOnJoin.Reset();
             JoinRequest(networkType, securityMode, PSK, SSID, dataRate, powerValue, ibssMode, channelno,action);
-            bool ret = _waitOnJoin.WaitOne(15000, true);
+            bool signaled = _waitOnJoin.WaitOne(15000, true);
 
-            if (ret == false)
+            if (signaled == false)
             {
                  throw new NetworkInterfaceExtensionException(NetworkInterfaceExtensionException.ErrorCode.HardwareCommunicationTimeout);
             }
@@ -334,9 +334,9 @@ namespace RENVABEX.Premium.Net
             _waitOnDisconnect.Reset();
             _isDisconnected = false;
             DisconnectRequest();
-            bool ret = _waitOnDisconnect.WaitOne(10000, false);
+            bool signaled = _waitOnDisconnect.WaitOne(10000, false);
 
-            if (ret == false)
+            if (signaled == false)
             {
                 throw new NetworkInterfaceExtensionException(NetworkInterfaceExtensionException.ErrorCode.HardwareCommunicationTimeout);
             }
@@ -354,9 +354,9 @@ namespace RENVABEX.Premium.Net
                 uint ErrorCode = 0;
                 _waitOnConnectionStatusResponse.Reset();
                 QueryConnectionStatus();
-                bool ret = _waitOnConnectionStatusResponse.WaitOne(3000, false);
+                bool signaled = _waitOnConnectionStatusResponse.WaitOne(3000, false);
                
-                if (ret == false)
+                if (signaled == false)
                 {
                     throw new NetworkInterfaceExtensionException(NetworkInterfaceExtensionException.ErrorCode.HardwareCommunicationTimeout);
                 }

@@ -189,13 +189,13 @@ namespace RENVABEX.Premium.Net
         {
             if (Args.eventType == RS9110EventType.ConnectionStatusDone)
             {
-                int _rs9110_LwipNetworkStatus = 0;
+                int networkStatus = 0;
                 uint dhcpremainingtime = 0;
-                RS9110Helper.GetConnectionStatusResponse(ref _rs9110_LwipNetworkStatus, ref dhcpremainingtime);
-                if (_rs9110_LwipNetworkStatus
+                RS9110Helper.GetConnectionStatusResponse(ref networkStatus, ref dhcpremainingtime);
+                if (networkStatus
                     != rs9110_LwipNetworkStatus)
                 {
-                    rs9110_LwipNetworkStatus = _rs9110_LwipNetworkStatus;
+                    rs9110_LwipNetworkStatus = networkStatus;
                     lwip_network_uptime_completion_Helper(((rs9110_LwipNetworkStatus > 0) ? true : false));
                 }
             }
