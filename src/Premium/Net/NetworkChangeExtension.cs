@@ -37,8 +37,8 @@ namespace RENVABEX.Premium.Net {
             }
             public BaseEvent ProcessEvent(uint data1, uint data2, DateTime time) {
                 NetworkEvent e = new NetworkEvent();
-                e.EventType = (NetworkEventType)(byte)((int)data1 & 255);
-                e.Flags = (byte)(((int)data1 >> 16) & 255);
+                e.EventType = (NetworkEventType)(data1 & 255);
+                e.Flags = (byte)((data1 >> 16) & 255);
                 e.Time = time;
                 return e;
             }

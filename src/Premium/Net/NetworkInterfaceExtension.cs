@@ -194,8 +194,8 @@ namespace RENVABEX.Premium.Net {
 
         internal static void DeactivateAllInterfaces() {
             for (int i = 0; i < 8; i++) {
-                if (NetworkInterfaceExtension.IsActivated_Helper((int)i)) {
-                    NetworkInterfaceExtension.Deactivate_Helper((int)i);
+                if (NetworkInterfaceExtension.IsActivated_Helper(i)) {
+                    NetworkInterfaceExtension.Deactivate_Helper(i);
                 }
             }
         }

@@ -593,7 +593,7 @@ namespace RENVABEX.Premium.Net
                     for (int networkNum = 0; networkNum < numOfNetworksFound; networkNum++)
                     {
                         NetworkInfoArr[networkNum] = new WiFiNetworkInfo();
-                        NetworkInfoArr[networkNum].ChannelNumber = (uint)IncomingData[42 * networkNum];
+                        NetworkInfoArr[networkNum].ChannelNumber = IncomingData[42 * networkNum];
                         NetworkInfoArr[networkNum].SecMode = (SecurityMode)IncomingData[42 * networkNum + 1];
                         NetworkInfoArr[networkNum].RSSI = IncomingData[42 * networkNum + 2];
                         byte[] ssidtemp = new byte[42];
