@@ -115,8 +115,7 @@ namespace RENVABEX.Premium.Net
             {
                 if (e.InterfaceIndex == (int)InterfaceIndex)
                 {
-                    CableConnectivityEventArgs Args = new CableConnectivityEventArgs(e.IsAvailable);
-                    _cableConnectivityChanged(null, Args);
+                    _cableConnectivityChanged(null, new CableConnectivityEventArgs(e.IsAvailable));
                 }
             }
         }
@@ -282,8 +281,7 @@ namespace RENVABEX.Premium.Net
             {
                 if (e.InterfaceIndex == (int)InterfaceIndex)
                 {
-                    CableConnectivityEventArgs Args = new CableConnectivityEventArgs(e.IsAvailable);
-                    _cableConnectivityChanged(null, Args);
+                    _cableConnectivityChanged(null, new CableConnectivityEventArgs(e.IsAvailable));
                 }
             }
         }

@@ -133,14 +133,12 @@ namespace RENVABEX.Premium.Net {
                 case NetworkEventType.AvailabilityChanged:
                     if (_NetworkAvailabilityChanged != null) {
                         bool isAvailable = (networkEvent.Flags & (byte)NetworkEventFlags.NetworkAvailable) != 0 ? true : false;
-                        ExtendedNetworkAvailabilityEventArgs args = new ExtendedNetworkAvailabilityEventArgs(isAvailable, index);
-                        _NetworkAvailabilityChanged(null, args);
+                        _NetworkAvailabilityChanged(null, new ExtendedNetworkAvailabilityEventArgs(isAvailable, index));
                     }
                     break;
                 case NetworkEventType.AddressChanged:
                     if (_NetworkAddressChanged != null) {
-                        ExtendedNetworkAddressChangedEventArgs args = new ExtendedNetworkAddressChangedEventArgs(index);
-                        _NetworkAddressChanged(null, args);
+                        _NetworkAddressChanged(null, new ExtendedNetworkAddressChangedEventArgs(index));
                     }
                     break;
             }

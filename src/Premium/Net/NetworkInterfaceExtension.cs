@@ -55,8 +55,7 @@ namespace RENVABEX.Premium.Net {
             if (NetworkAddressChanged != null) {
                 if (e.InterfaceIndex == (int)InterfaceIndex) {
                     RefreshtNetworkInterface();
-                    Microsoft.SPOT.EventArgs args = new Microsoft.SPOT.EventArgs();
-                    NetworkAddressChanged(null, args);
+                    NetworkAddressChanged(null, new Microsoft.SPOT.EventArgs());
                 }
             }
         }

@@ -185,8 +185,7 @@ namespace RENVABEX.Premium.Net
 
                     if (eventType != RS9110EventType.None)
                     {
-                        RS9110HelperEventArgs Args = new RS9110HelperEventArgs(eventType);
-                        _onEvent(null, Args);
+                        _onEvent(null, new RS9110HelperEventArgs(eventType));
                     }
                 }
             }

@@ -273,10 +273,7 @@ namespace RENVABEX.Premium.Net
         {
             if (_WifiConnectivityEvent != null && e.InterfaceIndex == (int)this.InterfaceIndex)
             {
-                WirelessConnectivityEventArgs eventArgs = new WirelessConnectivityEventArgs(e.IsAvailable,
-                                                                                            _wifinetworkInfo);
-
-                _WifiConnectivityEvent(null, eventArgs);
+                _WifiConnectivityEvent(null, new WirelessConnectivityEventArgs(e.IsAvailable, _wifinetworkInfo));
             }
         }
 
