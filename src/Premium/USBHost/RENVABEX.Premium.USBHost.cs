@@ -166,14 +166,14 @@ namespace RENVABEX.Premium.USBHost
                 // id
                 uint id = eventID;
 
-                // port
-                byte portNumber = (byte)data2;
+                // interface index
+                byte interfaceIndex = (byte)data2;
                 UInt16 VENDOR_ID, PRODUCT_ID;
                 byte PORT_NUMBER;
                 byte deviceType = (byte)(data2 >> 8);
                 GetDeviceParams(id, out VENDOR_ID, out PRODUCT_ID, out PORT_NUMBER);
 
-                device = new USBH_Device(id, portNumber,
+                device = new USBH_Device(id, interfaceIndex,
                     (USBH_DeviceType)deviceType,
                     VENDOR_ID, PRODUCT_ID, PORT_NUMBER);
 
@@ -320,19 +320,19 @@ namespace RENVABEX.Premium.USBHost
         public int SendData(byte[] buffer, int offset, int count, int timeout)
         {
             int cb = 0;
-            int tickStart;
-            long tickEnd;
+            int elapsed;
+            long start;
 
-            tickEnd = DateTime.Now.Ticks;
+            start = DateTime.Now.Ticks;
             while (cb != count)
             {
                 cb += SendData_Helper(buffer, offset + cb, count - cb);
 
                 if (timeout != -1)
                 {
-                    tickStart = (int)((DateTime.Now.Ticks - tickEnd) / TimeSpan.TicksPerMillisecond);
+                    elapsed = (int)((DateTime.Now.Ticks - start) / TimeSpan.TicksPerMillisecond);
 
-                    if (tickStart >= timeout)
+                    if (elapsed >= timeout)
                     {
                         break;
                     }

@@ -73,7 +73,7 @@ namespace RENVABEX.Premium.USBHost   {
         private extern void Init(uint id, byte interfaceIndex);
 
         [MethodImpl(MethodImplOptions.InternalCall)]
-        private extern bool Process(out int dx, out int dy, out int dx2, out int dy2, out byte hs, out uint bt);
+        private extern bool Process(out int cx, out int cy, out int cx2, out int cy2, out byte hs, out uint bt);
 
         private static void _Dummy(USBH_Joystick sender, USBH_JoystickEventArgs args) { }
         private USBH_JoystickEventHandler __Disconnected = new USBH_JoystickEventHandler(_Dummy);

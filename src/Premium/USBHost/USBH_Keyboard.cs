@@ -63,7 +63,7 @@ namespace RENVABEX.Premium.USBHost
             
         }
 
-        static void _Dummy(USBH_Keyboard m, USBH_KeyboardEventArgs args) { }
+        static void _Dummy(USBH_Keyboard sender, USBH_KeyboardEventArgs args) { }
 
         USBH_KeyboardEventHandler disconnectEvent = new USBH_KeyboardEventHandler(_Dummy);
         USBH_KeyboardEventHandler keyUpEvent = new USBH_KeyboardEventHandler(_Dummy);

@@ -58,20 +58,20 @@ namespace Firmware
             lock (Host.Sync) Host.State<Joystick>(joystick.ID).Bounds2 = new int[] { minX, maxX, minY, maxY };
         }
 
-        internal static bool Process(USBH_Joystick joystick, out int dx, out int dy, out int dx2, out int dy2, out byte hs, out uint bt)
+        internal static bool Process(USBH_Joystick joystick, out int cx, out int cy, out int cx2, out int cy2, out byte hs, out uint bt)
         {
             lock (Host.Sync)
             {
                 Joystick j = Host.Poll<Joystick>(joystick.ID);
-                dx = dy = dx2 = dy2 = 0;
+                cx = cy = cx2 = cy2 = 0;
                 hs = 0;
                 bt = 0;
                 if (j == null || j.Reports.Count == 0) return false;
                 uint[] r = j.Reports.Dequeue();
-                dx = Map(r[0], j.Bounds[0], j.Bounds[1]);
-                dy = Map(r[1], j.Bounds[2], j.Bounds[3]);
-                dx2 = Map(r[2], j.Bounds2[0], j.Bounds2[1]);
-                dy2 = Map(r[3], j.Bounds2[2], j.Bounds2[3]);
+                cx = Map(r[0], j.Bounds[0], j.Bounds[1]);
+                cy = Map(r[1], j.Bounds[2], j.Bounds[3]);
+                cx2 = Map(r[2], j.Bounds2[0], j.Bounds2[1]);
+                cy2 = Map(r[3], j.Bounds2[2], j.Bounds2[3]);
                 hs = (byte)r[4];
                 bt = r[5];
                 return true;
