@@ -234,10 +234,7 @@ namespace RENVABEX.Premium.USBHost
                 isStarted = true;
             }
 
-            USBH_Device[] ret =
-                (USBH_Device[])deviceList.ToArray(typeof(USBH_Device));
-
-            return ret;
+            return (USBH_Device[])deviceList.ToArray(typeof(USBH_Device));
         }
     }
 

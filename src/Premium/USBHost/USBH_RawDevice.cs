@@ -224,8 +224,8 @@ namespace RENVABEX.Premium.USBHost
 
             USBH_Descriptors.Configuration  cfg = PopulateConfigurationDescriptor(buffer, 0);
 
-            buffer = new byte[(int)cfg.wTotalLength];
-            SendSetupTransfer(0x80, 0x06, (ushort)(0x0200 | configurationIndex), 0, buffer, 0, (int)buffer.Length);
+            buffer = new byte[cfg.wTotalLength];
+            SendSetupTransfer(0x80, 0x06, (ushort)(0x0200 | configurationIndex), 0, buffer, 0, buffer.Length);
 
             return buffer;
         }
@@ -235,7 +235,7 @@ namespace RENVABEX.Premium.USBHost
         public USBH_Descriptors.Device GetDeviceDescriptor()
         {
             byte[] buffer = new byte[18];
-            SendSetupTransfer(0x80, 0x06, (ushort)0x0100, 0, buffer, 0, buffer.Length);
+            SendSetupTransfer(0x80, 0x06, 0x0100, 0, buffer, 0, buffer.Length);
             return PopulateDeviceDescriptor(buffer, 0);
         }
 
