@@ -201,13 +201,13 @@ namespace RENVABEX.Premium.USBHost
                     args.Key = (USBH_Key)key;
                     args.KeyAscii = keyAscii;
 
-                    if (state == 1)
+                    if (state == (byte)USBH_KeyState.Down)
                     {
                         keyDownEvent(this, args);
                         if (args.KeyAscii != 0)
                             charDownEvent(this, args);
                     }
-                    else if (state == 2)
+                    else if (state == (byte)USBH_KeyState.Up)
                     {
                         keyUpEvent(this, args);
                         if (args.KeyAscii != 0)
