@@ -57,21 +57,21 @@ namespace RENVABEX.Utilities
             if (bitmap == null) throw new ArgumentNullException("bitmap");
             // This is the size of the 16-bit source, 2 bytes per pixel, not a header. For example,
             // 320x240 gives 153600 bytes.
-            var headerLength = bitmap.Height * bitmap.Width * 2;
+            var sourceLength = bitmap.Height * bitmap.Width * 2;
 
             switch (bpp)
             {
                 // 1 bit per pixel: 153600 / 16 = 9600 bytes for 320x240.
-                case BitsPerPixel.BPP1_x128: return headerLength / 16;
+                case BitsPerPixel.BPP1_x128: return sourceLength / 16;
                 // The 8-bit formats use 1 byte per pixel, which is half the 16-bit size.
-                case BitsPerPixel.BPP8_RED: return headerLength / 2;
-                case BitsPerPixel.BPP8_GREEN: return headerLength / 2;
-                case BitsPerPixel.BPP8_BLUE: return headerLength / 2;
-                case BitsPerPixel.BPP8_RGB: return headerLength / 2;
-                case BitsPerPixel.BPP16_RGB_BE: return headerLength;
-                case BitsPerPixel.BPP16_RGB_LE: return headerLength;
-                case BitsPerPixel.BPP16_BGR_BE: return headerLength;
-                case BitsPerPixel.BPP16_BGR_LE: return headerLength;
+                case BitsPerPixel.BPP8_RED: return sourceLength / 2;
+                case BitsPerPixel.BPP8_GREEN: return sourceLength / 2;
+                case BitsPerPixel.BPP8_BLUE: return sourceLength / 2;
+                case BitsPerPixel.BPP8_RGB: return sourceLength / 2;
+                case BitsPerPixel.BPP16_RGB_BE: return sourceLength;
+                case BitsPerPixel.BPP16_RGB_LE: return sourceLength;
+                case BitsPerPixel.BPP16_BGR_BE: return sourceLength;
+                case BitsPerPixel.BPP16_BGR_LE: return sourceLength;
             }
             throw new ArgumentException("Invalid bpp provided.", "bpp");
         }
