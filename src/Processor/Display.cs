@@ -794,10 +794,10 @@ namespace RENVABEX.Processor
             if (xr == Cpu.Pin.GPIO_NONE) throw new ArgumentException("xr cannot be GPIO_NONE.", "xr");
             // The HwProvider maps each channel to its physical pin, and native code receives both
             // the pin and the channel.
-            var ya = HardwareProvider.HwProvider.GetAnalogPinForChannel(yu);
-            var xa = HardwareProvider.HwProvider.GetAnalogPinForChannel(xl);
+            var yuPin = HardwareProvider.HwProvider.GetAnalogPinForChannel(yu);
+            var xlPin = HardwareProvider.HwProvider.GetAnalogPinForChannel(xl);
 
-            return NativeSetTouchPins((uint)ya, (uint)xa, (uint)yd, (uint)xr, (uint)yu, (uint)xl);
+            return NativeSetTouchPins((uint)yuPin, (uint)xlPin, (uint)yd, (uint)xr, (uint)yu, (uint)xl);
         }
     }
 }
