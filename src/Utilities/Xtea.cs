@@ -48,7 +48,7 @@ namespace RENVABEX.Utilities
 		public static byte[] GenerateKey(int seed)
         {
             var rand = new Random(seed);
-            var key = new byte[16];
+            var key = new byte[KeyLength];
             rand.NextBytes(key);
             return key;
         }
