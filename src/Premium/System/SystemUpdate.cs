@@ -96,17 +96,17 @@ namespace RENVABEX.Premium.System {
 				throw new Exception("You cannot load data before calling Initialize for this type."); 
 			} 
 			 
-			int num = 0; 
+			int typeCount = 0; 
 			 
 			for (int i = 0; i < MAX_TYPE_SUPPORT; i++) { 
 				if ((((uint)ifutype >> i) & 1) != 0) { 
-					num++; 
+					typeCount++; 
 				} 
 			} 
 			 
-			if (num == 0) { 
+			if (typeCount == 0) { 
 				throw new NotSupportedException(); 
-			} else if (num != 1) { 
+			} else if (typeCount != 1) { 
 				throw new Exception("Invalid param. Can not load multi type at the same time."); 
 			} 
  
