@@ -24,10 +24,10 @@ namespace RENVABEX.Premium.System
             internal uint ID;
             internal NativeEventHandler CallBack;
 
-            internal _EventParams(uint ID, NativeEventHandler e)
+            internal _EventParams(uint ID, NativeEventHandler callBack)
             {
                 this.ID = ID;
-                CallBack = e;
+                CallBack = callBack;
             }
             public override bool Equals(object obj)
             {
