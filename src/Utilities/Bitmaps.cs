@@ -55,8 +55,8 @@ namespace RENVABEX.Utilities
         public static int RequiredBufferSize(Bitmap bitmap, BitsPerPixel bpp)
         {
             if (bitmap == null) throw new ArgumentNullException("bitmap");
-            // This is the size of the 16-bit source, 2 bytes per pixel, not a header. For example,
-            // 320x240 gives 153600 bytes.
+            // This is the size of the 16-bit source, 2 bytes per pixel. For example, 320x240 gives
+            // 153600 bytes.
             var sourceLength = bitmap.Height * bitmap.Width * 2;
 
             switch (bpp)
